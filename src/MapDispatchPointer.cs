@@ -235,7 +235,7 @@ namespace MapEnhancer
                 var ray = camera.ViewportPointToRay(new Vector3(viewport.x, viewport.y, 0));
                 // Only the map layer is tested, so colliders on other layers cannot set
                 // carUnderMouse.
-                int mapMask = 1 << Helpers.Layers.Map;
+                int mapMask = 1 << global::Helpers.Layers.Map;
                 if (Physics.Raycast(ray, out var hit, 10000f, mapMask))
                 {
                     // A direct car collider wins; the marker lookup only runs when the hit has no

@@ -463,7 +463,7 @@ namespace MapEnhancer
                 scroll.AddFieldToggle(
                     "Station Agents & Depots",
                     () => settings.ShowStationMarkers,
-                    (v) => { settings.ShowStationMarkers = v; ApplyAndSave(); MapEnhancer.Instance?.UpdateStationMarkersVisibility(); },
+                    (v) => { settings.ShowStationMarkers = v; ApplyAndSave(); },
                     true
                 ).Tooltip("Station Agents & Depots", "Enable hovering over station huts for directional passenger waiting information and clicking to open the Station Agent window.");
 
@@ -472,7 +472,7 @@ namespace MapEnhancer
                 scroll.AddFieldToggle(
                     "Track & Yard Signs",
                     () => settings.ShowPlayerSigns,
-                    (v) => { settings.ShowPlayerSigns = v; ApplyAndSave(); MapEnhancer.Instance?.UpdatePlayerSignsVisibility(); },
+                    (v) => { settings.ShowPlayerSigns = v; ApplyAndSave(); },
                     true
                 ).Tooltip("Track & Yard Signs", "Display player-placed track and yard signs (speed limits, whistle posts, yard limits) on the map with min-detail badges and rich hover inspection.");
 
@@ -564,8 +564,8 @@ namespace MapEnhancer
                 // These setters round to whole points and call ApplyAndSave themselves. Because
                 // AddSliderField calls the setter on every change, font sizes are saved while
                 // dragging, not only on release.
-                AddSliderField(scroll, "Train Tooltip Font Size", () => settings.TrainTooltipFontSize, (v) => { settings.TrainTooltipFontSize = Mathf.Round(v); MapEnhancer.Instance?.ApplyTooltipFontSizes(); ApplyAndSave(); }, 10f, 24f, "{0:0} pt");
-                AddSliderField(scroll, "Hover / Grade Tooltip Font Size", () => settings.GradeTooltipFontSize, (v) => { settings.GradeTooltipFontSize = Mathf.Round(v); MapEnhancer.Instance?.ApplyTooltipFontSizes(); ApplyAndSave(); }, 10f, 24f, "{0:0} pt");
+                AddSliderField(scroll, "Train Tooltip Font Size", () => settings.TrainTooltipFontSize, (v) => { settings.TrainTooltipFontSize = Mathf.Round(v); ApplyAndSave(); }, 10f, 24f, "{0:0} pt");
+                AddSliderField(scroll, "Hover / Grade Tooltip Font Size", () => settings.GradeTooltipFontSize, (v) => { settings.GradeTooltipFontSize = Mathf.Round(v); ApplyAndSave(); }, 10f, 24f, "{0:0} pt");
 
                 scroll.AddFieldToggle(
                     "Monitor Operational Alerts",
@@ -1037,16 +1037,13 @@ namespace MapEnhancer
 
         /// <summary>
         /// The single commit path for every control: run the change hook, write to disk, then
-        /// refresh the overlay dropdown, legend and track segment colours. Each refresh is skipped
-        /// when its target is absent.
+        /// refresh the track segment colours, skipped when the map is absent.
         /// </summary>
         private static void ApplyAndSave()
         {
             // OnChange runs before Save so that any state it adjusts is what gets written.
             Settings?.OnChange();
             Settings?.Save(null);
-            MapEnhancer.Instance?.RefreshOverlayDropdown();
-            MapEnhancer.Instance?.UpdateDynamicLegend();
             MapBuilder.Shared?.RefreshSegmentColors();
         }
 
