@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Text;
 using System.Xml.Serialization;
+using Newtonsoft.Json;
 
 namespace UnityModManagerNet
 {
@@ -90,13 +91,7 @@ namespace UnityModManagerNet
         public static ModEntry LoadMod(string modDirectory)
         {
             var dir = System.IO.Path.GetFullPath(modDirectory);
-            var json = (Dictionary<string, object>)Json.Parse(File.ReadAllText(System.IO.Path.Combine(dir, "Info.json")));
-            string Get(string key) => json.TryGetValue(key, out var v) ? v?.ToString() : null;
-            var info = new ModInfo
-            {
-                Id = Get("Id"), DisplayName = Get("DisplayName"), Version = Get("Version"),
-                AssemblyName = Get("AssemblyName"), EntryMethod = Get("EntryMethod")
-            };
+            var info = JsonConvert.DeserializeObject<ModInfo>(File.ReadAllText(System.IO.Path.Combine(dir, "Info.json")));
             if (string.IsNullOrEmpty(info.Id) || string.IsNullOrEmpty(info.AssemblyName) || string.IsNullOrEmpty(info.EntryMethod))
                 throw new InvalidDataException($"{dir}/Info.json needs Id, AssemblyName and EntryMethod");
             var entry = new ModEntry(info, dir.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()) ? dir : dir + System.IO.Path.DirectorySeparatorChar);
@@ -116,83 +111,6 @@ namespace UnityModManagerNet
             catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
             if (result is bool ok && !ok) entry.Logger.Error($"{info.EntryMethod} returned false");
             return entry;
-        }
-
-        // Just enough JSON for Info.json: objects, arrays, strings, numbers, true/false/null.
-        static class Json
-        {
-            public static object Parse(string text) { int i = 0; var v = Value(text, ref i); return v; }
-
-            static void Skip(string s, ref int i) { while (i < s.Length && char.IsWhiteSpace(s[i])) i++; }
-
-            static object Value(string s, ref int i)
-            {
-                Skip(s, ref i);
-                if (i >= s.Length) throw new FormatException("Unexpected end of JSON");
-                char c = s[i];
-                if (c == '{')
-                {
-                    var obj = new Dictionary<string, object>();
-                    i++; Skip(s, ref i);
-                    if (s[i] == '}') { i++; return obj; }
-                    while (true)
-                    {
-                        Skip(s, ref i);
-                        var key = Str(s, ref i);
-                        Skip(s, ref i);
-                        if (s[i++] != ':') throw new FormatException($"Expected ':' at {i - 1}");
-                        obj[key] = Value(s, ref i);
-                        Skip(s, ref i);
-                        if (s[i] == ',') { i++; continue; }
-                        if (s[i++] == '}') return obj;
-                        throw new FormatException($"Expected ',' or '}}' at {i - 1}");
-                    }
-                }
-                if (c == '[')
-                {
-                    var list = new List<object>();
-                    i++; Skip(s, ref i);
-                    if (s[i] == ']') { i++; return list; }
-                    while (true)
-                    {
-                        list.Add(Value(s, ref i));
-                        Skip(s, ref i);
-                        if (s[i] == ',') { i++; continue; }
-                        if (s[i++] == ']') return list;
-                        throw new FormatException($"Expected ',' or ']' at {i - 1}");
-                    }
-                }
-                if (c == '"') return Str(s, ref i);
-                foreach (var (word, val) in new[] { ("true", (object)true), ("false", false), ("null", null) })
-                    if (string.CompareOrdinal(s, i, word, 0, word.Length) == 0) { i += word.Length; return val; }
-                int start = i;
-                while (i < s.Length && "+-.eE0123456789".IndexOf(s[i]) >= 0) i++;
-                if (start == i) throw new FormatException($"Unexpected '{c}' at {i}");
-                return double.Parse(s.Substring(start, i - start), CultureInfo.InvariantCulture);
-            }
-
-            static string Str(string s, ref int i)
-            {
-                if (s[i] != '"') throw new FormatException($"Expected string at {i}");
-                var sb = new StringBuilder();
-                for (i++; s[i] != '"'; i++)
-                {
-                    if (s[i] != '\\') { sb.Append(s[i]); continue; }
-                    char e = s[++i];
-                    switch (e)
-                    {
-                        case 'n': sb.Append('\n'); break;
-                        case 't': sb.Append('\t'); break;
-                        case 'r': sb.Append('\r'); break;
-                        case 'b': sb.Append('\b'); break;
-                        case 'f': sb.Append('\f'); break;
-                        case 'u': sb.Append((char)Convert.ToInt32(s.Substring(i + 1, 4), 16)); i += 4; break;
-                        default: sb.Append(e); break;
-                    }
-                }
-                i++;
-                return sb.ToString();
-            }
         }
     }
 }
