@@ -1128,6 +1128,10 @@ namespace MapEnhancer
             s.MapZoomMax = defaults.MapZoomMax;
             s.ShowRoadCrossingMarkers = defaults.ShowRoadCrossingMarkers;
             s.ShowZoomIndicator = defaults.ShowZoomIndicator;
+            s.ShowStationMarkers = defaults.ShowStationMarkers;
+            s.StationMarkerScale = defaults.StationMarkerScale;
+            s.ShowPlayerSigns = defaults.ShowPlayerSigns;
+            s.PlayerSignMarkerScale = defaults.PlayerSignMarkerScale;
 
             s.ShowTurntableMarkers = defaults.ShowTurntableMarkers;
             s.EnableTurntableControl = defaults.EnableTurntableControl;
