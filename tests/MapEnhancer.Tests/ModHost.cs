@@ -31,6 +31,8 @@ public sealed class ModHost : IDisposable
 		File.Copy(Path.Combine(AppContext.BaseDirectory, "Info.json"), Path.Combine(Folder, "Info.json"));
 		if (settingsXml != null) File.WriteAllText(SettingsPath, settingsXml);
 		Railroad = ExampleRailroad.Build();
+		// The mod's assembly is the one the tests reference; the loader takes it by name.
+		_ = typeof(MapEnhancer).Assembly;
 		Mod = UnityModManager.LoadMod(Folder);
 		if (activate)
 		{
