@@ -268,10 +268,9 @@ namespace UI.Builder
 
         public RectTransform AddButtonCompact(string title, Action action)
         {
-            var c = New("Button", title);
-            c.Compact = true;
-            c.onClick = action;
-            return Rt(c);
+            var rt = AddButton(title, action);
+            rt.GetComponent<UIControl>().Compact = true;
+            return rt;
         }
     }
 
