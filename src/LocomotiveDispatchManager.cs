@@ -131,8 +131,8 @@ public static class LocomotiveDispatchManager
 			return;
 		}
 
-		var mode = new AutoEngineerPersistence(locomotive.KeyValueObject).Orders.Mode;
-		StateManager.ApplyLocal(new AutoEngineerCommand(locomotive.id, mode, true, 45, null));
+		var orders = new AutoEngineerPersistence(locomotive.KeyValueObject).Orders;
+		StateManager.ApplyLocal(new AutoEngineerCommand(locomotive.id, orders.Mode, orders.Forward, orders.MaxSpeedMph, null));
 		var gamePoint = default(Vector3);
 		if (window.TryGetGamePointForViewportNormalizedPoint(window.mapDrag.NormalizedMousePosition(), ref gamePoint))
 		{

@@ -98,6 +98,8 @@ public class DispatchTests
 		ModHost.Click(0);
 		ModHost.Frames(120);
 		Assert.Null(Object.FindObjectOfType<MapDispatchPulse>());
+		Game.State.StateManager.ApplyLocal(new AutoEngineerCommand(r.Locomotive.id, AutoEngineerMode.Waypoint, false, 20, Orders(r.Locomotive).Waypoint));
+		Assert.NotNull(Route(r.Locomotive));
 
 		ModHost.MouseOverMap(r.Hopper.GetCenterPosition(r.Graph));
 		ModHost.Frames();
@@ -106,6 +108,8 @@ public class DispatchTests
 		var orders = Orders(r.Locomotive);
 		Assert.Equal(AutoEngineerMode.Waypoint, orders.Mode);
 		Assert.Null(orders.Waypoint);
+		Assert.False(orders.Forward);
+		Assert.Equal(20, orders.MaxSpeedMph);
 		Assert.Null(Route(r.Locomotive));
 		Assert.NotNull(Object.FindObjectOfType<MapDispatchPulse>());
 		Assert.False(ContextMenu.IsShown);
