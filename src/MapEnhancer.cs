@@ -65,6 +65,7 @@ public class MapEnhancer : MonoBehaviour
 	internal static HashSet<string> _industrialSegments = new();
 
 	private bool _initialized;
+	private MapWindow _mapWindow;
 	private TextMeshProUGUI _hopaSummary;
 
 	private void Awake()
@@ -74,7 +75,8 @@ public class MapEnhancer : MonoBehaviour
 
 	private void Update()
 	{
-		if (!_initialized && !TryInitialize())
+		// A replaced map (a save loaded again) gets the mod's setup anew.
+		if (_mapWindow == null && !TryInitialize())
 		{
 			return;
 		}
@@ -112,10 +114,11 @@ public class MapEnhancer : MonoBehaviour
 		}
 
 		_initialized = true;
+		_mapWindow = window;
 		MapEnhancerSettingsWindow.RegisterWindow();
 		MapEnhancerSettingsWindow.RegisterToolbarButton();
 		MapEnhancerAlertsWindow.Register();
-		gameObject.AddComponent<HopaAlertCollector>();
+		if (GetComponent<HopaAlertCollector>() == null) gameObject.AddComponent<HopaAlertCollector>();
 		HopaAlertManager.InitializeNativeColors();
 		if (window.mapDrag != null)
 		{

@@ -30,6 +30,7 @@ internal static class MapEnhancerAlertsWindow
             BuilderAction = Build,
         });
 
+        _toolbarHandle?.Dispose();
         _toolbarHandle = MapToolbar.Add(MapToolbarSide.Left, 11, builder =>
         {
             builder.AddButtonCompact("Alerts", Toggle)

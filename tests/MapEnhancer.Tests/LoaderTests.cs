@@ -26,6 +26,26 @@ public class LoaderTests
 	}
 
 	[Fact]
+	public void AReplacedMapGetsTheWindowsButtonsPointerAndOverlayAgain()
+	{
+		using var host = new ModHost();
+		Object.Destroy(WindowManager.Shared.gameObject);
+		Object.Destroy(MapWindow.instance.gameObject);
+		Object.Destroy(MapBuilder.Shared.gameObject);
+		ModHost.Frames();
+		new GameObject("Windows").AddComponent<WindowManager>();
+		new GameObject("Map").AddComponent<MapWindow>();
+		ModHost.Frames(2);
+
+		Assert.Contains(MapEnhancerSettingsWindow.WindowIdentifier, WindowManager.Shared.RegisteredIdentifiers);
+		Assert.Contains("modder.mapenhancer.rollingstockalerts", WindowManager.Shared.RegisteredIdentifiers);
+		Assert.Equal(new[] { "Alerts", "ME" }, MapToolbar.Buttons.Select(b => b.Label).OrderBy(l => l).ToArray());
+		Assert.NotNull(MapDispatchPointer.Instance);
+		Assert.NotNull(MapRouteOverlay.Instance);
+		Assert.Single(Object.FindObjectsOfType<HopaAlertCollector>());
+	}
+
+	[Fact]
 	public void DebugLinesAreLoggedOnlyWhileDebugLoggingIsOn()
 	{
 		using var host = new ModHost(activate: false);
