@@ -68,7 +68,7 @@ internal static class HopaAlertManager
     public static int AffectedConsists => ActiveByCar.Values
         .Where(s => s.AlertCount > 0)
         .Select(s => s.GroupId)
-        .Where(id => id > 0)
+        .Where(id => id != 0)
         .Distinct()
         .Count();
 

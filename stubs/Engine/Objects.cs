@@ -28,8 +28,9 @@ namespace UnityEngine
 
     public class Object
     {
+        // Objects made at run time get negative ids, as the engine gives them.
         private static int _nextId;
-        private readonly int _id = ++_nextId;
+        private readonly int _id = --_nextId;
         private string _name = "";
         internal bool destroyed;
         internal LinkedListNode<Object> node;
@@ -111,7 +112,7 @@ namespace UnityEngine
 
         internal void InitCopy()
         {
-            typeof(Object).GetField(nameof(_id), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, ++_nextId);
+            typeof(Object).GetField(nameof(_id), BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, --_nextId);
             destroyed = false;
             node = EngineHost.Live.AddLast(this);
             OnCloned();
