@@ -725,7 +725,11 @@ namespace MapEnhancer
                                 string reason = $"Custom map timetable branch '{bestBranch.name}'";
                                 foreach (var seg in route)
                                 {
-                                    if (seg != null)
+                                    // Tier 3's exclusions hold here too: MOW list, yard flag, interchange,
+                                    // and industrial unless a passenger stop.
+                                    if (seg != null && !(mowYard != null && mowYard.Contains(seg.id)) && ((int)seg.flags & (1 << 4)) == 0
+                                        && !result.InterchangeSegmentIds.Contains(seg.id)
+                                        && !(industrial != null && industrial.Contains(seg.id) && !result.PassengerStopSegmentIds.Contains(seg.id)))
                                     {
                                         AddConfirmedMainline(result, seg, MainlineClassificationSource.VerifiedFallback, reason);
                                         result.FallbackSegmentsFound++;

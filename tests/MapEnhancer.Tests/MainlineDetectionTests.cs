@@ -120,18 +120,21 @@ public class MainlineDetectionTests
 		Assert.Equal(mainline ? "Signaled CTC corridor span" : "Diverging siding / switch turnout from confirmed mainline", Engine.GetClassificationReason("p1"));
 	}
 
-	// Tier 4, with nothing confirmed: the branch with most stations, whatever its name; without a
-	// timetable, through chains of five or more segments (m4 unusable leaves a chain of four).
+	// Tier 4, with nothing confirmed: the branch with most stations, whatever its name, less the track
+	// Tier 3 excludes (p1 on the MOW list); without a timetable, through chains of five or more
+	// segments (m4 unusable leaves a chain of four).
 	[Theory]
 	[InlineData("Valley=AB;Hill=ACB", null, "m1,m3,m4,p1,p2,p3", "Custom map timetable branch 'Hill'")]
+	[InlineData("Valley=AB;Hill=ACB", null, "m1,m3,m4,p2,p3", "Custom map timetable branch 'Hill'", "p1")]
 	[InlineData("", null, "m1,m2a,m2b,m3,m4", "Custom map verified normal-priority through corridor")]
 	[InlineData("", "m4", "", "Non-mainline route / siding / facility track")]
-	public void WithNothingConfirmedTheFallbackFindsTheMainline(string branches, string negative, string mainline, string m3Reason)
+	public void WithNothingConfirmedTheFallbackFindsTheMainline(string branches, string negative, string mainline, string m3Reason, string mow = null)
 	{
 		using var host = new ModHost();
 		Object.Destroy(Object.FindObjectOfType<CTCBlock>().gameObject);
 		SetBranches(host, branches);
 		if (negative != null) Graph.Shared.GetSegment(negative).priority = -1;
+		if (mow != null) MapEnhancer._mowYardSegments.Add(mow);
 		Assert.Equal(mainline, Recompute());
 		Assert.Equal(m3Reason, Engine.GetClassificationReason("m3"));
 		Assert.True(Engine.CurrentResult.UsedCustomMapFallback);
