@@ -81,7 +81,7 @@ public class MapRouteLine : MaskableGraphic
             else
             {
                 normal = new Vector2(-tangent.y, tangent.x).normalized;
-                var segment = (i > 0 ? previous : next).normalized;
+                var segment = (previous.sqrMagnitude > 0f ? previous : next).normalized;
                 Vector2 segmentNormal = new(-segment.y, segment.x);
                 // Miter widens corners so each segment keeps its full width. At a 90° corner the
                 // dot is about 0.707, which gives about 1.41. The cap of 3 stops spikes at

@@ -123,6 +123,11 @@ public class RoutePreviewTests
 		ModHost.Frames();
 		Assert.Equal(new Vector3(100, 5, 0), line.PopulatedMesh.Vertices[2].position);
 		Assert.Equal(new Vector3(100, -5, 0), line.PopulatedMesh.Vertices[3].position);
+
+		// A repeated point keeps the straight line's width.
+		line.SetPoints(new List<Vector3> { new(0, 0, 0), new(100, 0, 0), new(100, 0, 0), new(200, 0, 0) });
+		ModHost.Frames();
+		Assert.Equal(10f, Vector3.Distance(line.PopulatedMesh.Vertices[4].position, line.PopulatedMesh.Vertices[5].position), 2);
 	}
 
 	// The train's front is at x 690 and its middle at 682.5; straight legs (distance under 1) give
