@@ -154,7 +154,7 @@ internal static class MapEnhancerAlertsWindow
             IOrderedEnumerable<IGrouping<int, HopaAlertState>> orderedGroups = _sortMode switch
             {
                 1 => visible.OrderBy(g => g.Min(s => TypeOrder(s.ActiveAlerts))),
-                2 => visible.OrderBy(g => VehicleName(g.First().Car!), StringComparer.OrdinalIgnoreCase),
+                2 => visible.OrderBy(g => VehicleName(SortStates(g).First().Car!), StringComparer.OrdinalIgnoreCase),
                 3 => visible.OrderBy(g => g.First().ConsistName, StringComparer.OrdinalIgnoreCase),
                 _ => visible.OrderBy(g => g.Min(s => Priority(s.ActiveAlerts))).ThenByDescending(g => g.Sum(s => s.AlertCount)),
             };
